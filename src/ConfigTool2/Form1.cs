@@ -154,6 +154,7 @@ namespace ConfigTool2
             jsTool.AddMethod("RestartWeb", RestartWeb);
             jsTool.AddMethod("GetFileDataSum", GetFileDataSum);
             jsTool.AddMethod("BlinkShowDevTools", BlinkShowDevTools);
+            jsTool.AddMethod("ChooseFile", ChooseFile);
         }
 
         private void StartWebsocket()
@@ -234,7 +235,16 @@ namespace ConfigTool2
         {
             if(webProcess != null)
             {
-                InvokeWebMethod(errorMethod, "Unrealized!!");
+                try
+                {
+                    if (!webProcess.HasExited) webProcess.Kill();
+                    webProcess = MyTools.OpenWeb(Application.StartupPath + "/config/index.html");
+                    InvokeWebMethod(successMethod, MyTools.GetIPv4() + ":" + SysData.websocketPort);
+                }
+                catch (Exception e)
+                {
+                    InvokeWebMethod(errorMethod, e.Message);
+                }
             }
         }
 
@@ -501,7 +511,7 @@ namespace ConfigTool2
                 if (CmdExecuter.CancellationPending)
                 {
                     e.Cancel = true;
-                    CmdExecuter.ReportProgress(0, i);
+                    CmdExecuter.ReportProgress(0, processChangedMethod);
                     return;
                 }
 
