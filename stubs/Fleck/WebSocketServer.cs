@@ -15,15 +15,12 @@ namespace Fleck
 {
     public enum LogLevel
     {
-        Debug,
-        Info,
-        Warn,
-        Error
+        Debug
     }
 
     public static class FleckLog
     {
-        public static LogLevel Level = LogLevel.Info;
+        public static LogLevel Level = LogLevel.Debug;
     }
 
     public interface IWebSocketConnection
