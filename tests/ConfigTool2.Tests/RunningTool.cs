@@ -47,7 +47,7 @@ namespace ConfigTool2.Tests
             Link = Path.Combine(Root, "ttyUSB0");
             var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
             MyFile.CopyDirectory(Path.Combine(RepoRoot, "src", "ConfigTool2", "bin", configuration, "net48"), Folder);
-            File.Copy(Path.Combine(Folder, "ConfigTool2.exe"), Path.Combine(Folder, "ConfigTool2-ws.exe"));
+            File.Copy(Path.Combine(Folder, "ConfigTool2.exe"), Path.Combine(Folder, "ConfigTool2-ws.exe"), true);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
