@@ -6,7 +6,8 @@
 Opens a pty pair, links LINK to its slave end and answers as the device:
 - a line NAME=VALUE keeps the value and answers CMD OK; NAME? answers NAME=VALUE and CMD OK;
   any other line answers CMD ERR;
-- the line "ymodem" makes it wait for a file sent as Ymodem.cs sends it (it sends C once a second);
+- the line "ymodem" makes it wait for a file sent by YMODEM (it sends C once a second): header,
+  data blocks, EOT (NAKed the first time, as a receiver does) and the closing header;
 - from idle, an SOH starts a file sent as YModem2.cs sends it;
 - every byte received is appended to FOLDER/received.bin; received files are saved in FOLDER.
 """
@@ -38,11 +39,11 @@ def crc_a001(data):
     return crc
 
 
-def parse_header(data):
-    """name, size from 128 header bytes: name, 0, size in hex, 0."""
+def parse_header(data, base):
+    """name, size from 128 header bytes: name, 0, size (decimal for YMODEM, hex for YModem2), 0."""
     name, rest = data.split(b'\0', 1)
     size = rest.split(b'\0', 1)[0]
-    return name.decode('latin-1'), int(size or b'0', 16)
+    return name.decode('utf-8', 'replace'), int(size or b'0', base)
 
 
 class Device:
@@ -58,6 +59,7 @@ class Device:
         self.size = 0
         self.content = b''
         self.expected = 1
+        self.eots = 0
 
     def send(self, data):
         os.write(self.master, data)
@@ -97,7 +99,7 @@ class Device:
                 if crc_a001(b[3:131]) != (b[131] | b[132] << 8):
                     self.send(bytes([NAK]))
                     return True
-                self.name, self.size = parse_header(b[3:131])
+                self.name, self.size = parse_header(b[3:131], 16)
                 self.content, self.expected, self.mode = b'', 0, 'ymodem2'
                 self.send(bytes([ACK]))
                 return True
@@ -122,24 +124,30 @@ class Device:
                 self.send(bytes([NAK]))
             self.buf = b[3 + length:]
             return True
-        # ymodem: header, data blocks, closing block
+        # ymodem: header, data blocks, EOT, closing block
+        if self.mode == 'ymodem_data' and b[0] == EOT:
+            self.buf, self.eots = b[1:], self.eots + 1
+            self.send(bytes([NAK]) if self.eots == 1 else bytes([ACK]) + b'C')
+            if self.eots > 1:
+                self.mode = 'ymodem_end'
+            return True
         length = 128 if b[0] == SOH else 1024
         if len(b) < length + 5:
             return False
         block, self.buf = b[:length + 5], b[length + 5:]
         data = block[3:-2]
         good = crc_xmodem(data) == (block[-2] << 8 | block[-1]) and block[2] == 255 - block[1]
-        if not good or (self.mode == 'ymodem_data' and b[0] == STX and block[1] != self.expected & 0xFF):
+        if not good or (self.mode == 'ymodem_data' and block[1] != self.expected & 0xFF):
             self.send(bytes([NAK]))
             return True
         self.send(bytes([ACK]))
-        if b[0] == STX:
+        if self.mode == 'ymodem':
+            self.name, self.size = parse_header(data, 10)
+            self.content, self.expected, self.eots, self.mode = b'', 1, 0, 'ymodem_data'
+        elif self.mode == 'ymodem_data':
             self.content += data
             self.expected += 1
-        elif self.mode == 'ymodem':
-            self.name, self.size = parse_header(data)
-            self.content, self.expected, self.mode = b'', 1, 'ymodem_data'
-        elif data[0] == 0:
+        else:
             self.save()
         return True
 

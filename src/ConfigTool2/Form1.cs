@@ -165,15 +165,32 @@ namespace ConfigTool2
                 server = new WebSocketServer(string.Format("ws://{0}:{1}", SysData.websocketIp, SysData.websocketPort));
                 server.Start(socket =>
                 {
-                    socket.OnOpen = () => {allSockets.Add(socket); };
+                    socket.OnOpen = () =>
+                    {
+                        // Only the page opened from its file (origin "null" or file://) or a client
+                        // that sends no origin may call the page methods; a web site may not.
+                        string origin = socket.ConnectionInfo.Origin;
+                        if (string.IsNullOrEmpty(origin) || origin == "null" || origin.StartsWith("file://"))
+                        {
+                            lock (allSockets) allSockets.Add(socket);
+                        }
+                        else
+                        {
+                            socket.Close();
+                        }
+                    };
                     socket.OnClose = () =>
                     {
-                        allSockets.Remove(socket);
+                        lock (allSockets) allSockets.Remove(socket);
                         if (allSockets.Count < 1 && !webBrowser1.Visible)
                         {
                         }
                     };
-                    socket.OnMessage = message => {DealWebsocketMsg(message); };
+                    socket.OnMessage = message =>
+                    {
+                        lock (allSockets) if (!allSockets.Contains(socket)) return;
+                        DealWebsocketMsg(message);
+                    };
                 });
                 websocketOpened = true;
             }
@@ -400,28 +417,31 @@ namespace ConfigTool2
 
             if (allSockets != null)
             {
-                for (int i = 0; i < allSockets.Count; i++)
+                lock (allSockets)
                 {
-                    if (method == "dataReceived")
+                    for (int i = 0; i < allSockets.Count; i++)
                     {
-                        allSockets[i].Send("dataReceived:" + data);
-                    }
-                    else if (method == "newLineReceived")
-                    {
-                        allSockets[i].Send("newLineReceived:" + data);
-                    }
-                    else if (!string.IsNullOrEmpty(method))
-                    {
-                        string sendData = null;
-                        if (data.StartsWith("{"))
+                        if (method == "dataReceived")
                         {
-                            sendData = method + ":" + data;
+                            allSockets[i].Send("dataReceived:" + data);
                         }
-                        else
+                        else if (method == "newLineReceived")
                         {
-                            sendData = MyJsonTool.ArrayToJsonStr(new string[] {"method", method, "data", data});
+                            allSockets[i].Send("newLineReceived:" + data);
                         }
-                        allSockets[i].Send(sendData);
+                        else if (!string.IsNullOrEmpty(method))
+                        {
+                            string sendData = null;
+                            if (data.StartsWith("{"))
+                            {
+                                sendData = method + ":" + data;
+                            }
+                            else
+                            {
+                                sendData = MyJsonTool.ArrayToJsonStr(new string[] {"method", method, "data", data});
+                            }
+                            allSockets[i].Send(sendData);
+                        }
                     }
                 }
             }
@@ -643,6 +663,7 @@ namespace ConfigTool2
         private void SendCmdsInBackground(List<string> cmds, string processChangedMethod)
         {
             lastCmd = null;
+            lastCmdOk = true;
             var map = new Dictionary<string, object>();
             map["cmds"] = cmds;
             map["method"] = processChangedMethod;

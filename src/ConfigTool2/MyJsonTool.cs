@@ -25,10 +25,10 @@ namespace ConfigTool2
                 if (i != 0) sb.Append(JSON_SPLIT);
                 sb.Append(AppendQuot(arrs[i]));
                 sb.Append(JSON_COMON);
-                // Only double quotes in values are escaped; keys are written as given.
-                // ("a","x\"y") gives {"a":"x\"y"}.
-                string value = arrs[i + 1].Replace("\"", "\\\"");
-                sb.Append(AppendQuot(value));
+                // Values are written as JSON strings, quotes, backslashes and control characters
+                // escaped; keys are written as given. ("a","x\"y") gives {"a":"x\"y"}.
+                string value = JsonConvert.ToString(arrs[i + 1]);
+                sb.Append(value);
             }
             sb.Append("}");
             return sb.ToString();

@@ -95,14 +95,18 @@ namespace ConfigTool2
                         sumList.Add(partSum);
                     }
                     // Only part 0 is sent here; nextSendIndex becomes 1, which is also the 1-based
-                    // part number reported back.
-                    SendData(fileBytesList[nextSendIndex++]);
-                    result = new string[] { "filename", msg, "filesize", size.ToString(), "fileBytesSum", bytesSum.ToString(), "part", nextSendIndex.ToString(), "parts", fileBytesList.Count.ToString(), "tip", "Sent first part.", "sum", (nextSendIndex - 1) + ":" + sumList[0] };
+                    // part number reported back. A part that could not be sent is not counted.
+                    if (!SendData(fileBytesList[nextSendIndex])) throw new Exception("Failed to send part 1.");
+                    nextSendIndex++;
+                    result = new string[] { "filename", jsObj["filename"], "filesize", size.ToString(), "fileBytesSum", bytesSum.ToString(), "part", nextSendIndex.ToString(), "parts", fileBytesList.Count.ToString(), "tip", "Sent first part.", "sum", (nextSendIndex - 1) + ":" + sumList[0] };
                 }
                 else
                 {
-                    SendData(ds);
-                    result = new string[] { "filename", msg, "filesize", size.ToString(), "fileBytesSum", bytesSum.ToString(), "part", "1", "parts", "1", "tip", "Sent all data of file."  };
+                    // A whole file leaves no parts behind for a later request without an index.
+                    fileBytesList.Clear();
+                    sumList.Clear();
+                    if (!SendData(ds)) throw new Exception("Failed to send the file.");
+                    result = new string[] { "filename", jsObj["filename"], "filesize", size.ToString(), "fileBytesSum", bytesSum.ToString(), "part", "1", "parts", "1", "tip", "Sent all data of file."  };
                 }
                 return MyJsonTool.ArrayToJsonStr(result);
             }
@@ -115,14 +119,15 @@ namespace ConfigTool2
                 // that nothing is left.
                 if (nextSendIndex < fileBytesList.Count)
                 {
-                    // The send result is not checked; nextSendIndex advances whether or not the
-                    // send succeeded.
-                    bool sendRet = SendData(fileBytesList[nextSendIndex++]);
-                    result = new string[] { "filename", msg, "part", nextSendIndex.ToString(), "parts", fileBytesList.Count.ToString(), "tip", "Sent " + nextSendIndex + "/" + fileBytesList.Count + "." };
+                    // nextSendIndex advances only when the part was sent.
+                    bool sendRet = SendData(fileBytesList[nextSendIndex]);
+                    if (!sendRet) throw new Exception("Failed to send part " + (nextSendIndex + 1) + ".");
+                    nextSendIndex++;
+                    result = new string[] { "filename", MyTools.GetDictionaryValue(jsObj, "filename", ""), "part", nextSendIndex.ToString(), "parts", fileBytesList.Count.ToString(), "tip", "Sent " + nextSendIndex + "/" + fileBytesList.Count + "." };
                     return MyJsonTool.ArrayToJsonStr(result);
                 }
                 else {
-                    result = new string[] { "filename", msg, "tip", "No data need send."};
+                    result = new string[] { "filename", MyTools.GetDictionaryValue(jsObj, "filename", ""), "tip", "No data need send."};
                     return MyJsonTool.ArrayToJsonStr(result);
                 }
             }

@@ -4,13 +4,16 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
+using System.Text;
 using System.Threading;
 
 namespace ConfigTool2
 {
     /// <summary>
     /// Sends one file with YMODEM: on 'C' from the device a 128-byte header packet is sent, then
-    /// after ACK a background worker sends 1024-byte STX packets, each waiting for ACK or NAK.
+    /// after ACK a background worker sends 1024-byte STX packets, each waiting for ACK or NAK (a
+    /// NAK sends the block again), then EOT until it is ACKed, then an empty header packet.
     /// </summary>
     public class Ymodem
     {
@@ -182,20 +185,26 @@ namespace ConfigTool2
                     Thread.Sleep(10);
                 }
 
-                // A NAK also sets lastOperateOk and only steps pkgIndex back, while the loop goes
-                // on to the next data block.
                 if (!lastOperateOk)
                 {
                     backExecuter.ReportProgress(-1);
                     backExecuter.CancelAsync();
                     return ;
                 }
+
+                // A NAK also sets lastOperateOk but steps pkgIndex back, so this block goes again.
+                if (pkgIndex == data[1])
+                {
+                    i--;
+                    continue;
+                }
                 backExecuter.ReportProgress((i + 1)*100 / pkgCount);
             }
 
-            // Moving to this state lets the device's ACK to the last block switch the state to
-            // TERMINATING.
+            // Moving to this state lets the device's ACK to the EOT switch the state to
+            // TERMINATING; a NAK to it sends EOT again.
             this.State = YmodemState.YMODEM_STATE_DATA_SEND_COMPLETED;
+            SendBytes(new byte[] { EOT });
 
             //发完了，发送空的首包，结束
             byte[] eotdata = new byte[133];
@@ -303,9 +312,8 @@ namespace ConfigTool2
                     }
                     else if (data[0] == NAK)
                     {
-                        if (pkgIndex > 0) { 
-                            pkgIndex--;
-                        }
+                        // Steps back past 0 too, for a block number that wrapped.
+                        pkgIndex--;
                         lastOperateOk = true ;
                     };
                     break;
@@ -313,6 +321,10 @@ namespace ConfigTool2
                     if (data[0] == ACK)
                     {
                         State = YmodemState.YMODEM_STATE_TERMINATING;
+                    }
+                    else if (data[0] == NAK)
+                    {
+                        SendBytes(new byte[] { EOT });
                     }
                     break;
                 default:
@@ -388,27 +400,27 @@ namespace ConfigTool2
         }
 
         /// <summary>
-        /// Header packet: SOH, block number and complement, then the name as bytes, a 0, the size
-        /// in lowercase hex and a 0. Each char is cut to one byte, and name plus size must fit in
+        /// Header packet: SOH, block number and complement, then the file name without its folder
+        /// in the system's encoding, a 0, the size in decimal and a 0. Name plus size must fit in
         /// the 128 data bytes or the array index throws.
         /// </summary>
         public byte[] GetFirstPackage(string filename,int filesize)
         {
             int dataStep = 0;
             byte[] data = new byte[133];
-            char[] chars = filename.ToCharArray();
+            byte[] name = Encoding.Default.GetBytes(Path.GetFileName(filename));
             data[dataStep++] = (byte)SOH;
             data[dataStep++] = pkgIndex;
             data[dataStep++] = (byte)~pkgIndex;
 
-            for (int i = 0; i < filename.Length; i++)
+            for (int i = 0; i < name.Length; i++)
             {
-                data[dataStep++] = (byte)chars[i];
+                data[dataStep++] = name[i];
             }
             data[dataStep++] = 0x00;
 
-            // Size goes out as hex text, so 4096 is written as "1000".
-            chars = filesize.ToString("x").ToCharArray();
+            // Size goes out as decimal text, so 4096 is written as "4096".
+            char[] chars = filesize.ToString().ToCharArray();
             for (int i = 0; i < chars.Length; i++)
             {
                 data[dataStep++] = (byte)chars[i];

@@ -1,12 +1,13 @@
 using ConfigTool2.Properties;
 using MyTool;
 using Newtonsoft.Json;
+using System.IO;
+using System.Text;
 
 namespace ConfigTool2
 {
     /// <summary>
-    /// Builds a YMODEM header packet with a CRC in reverse-polynomial form. This is not the CRC
-    /// that Ymodem.frameCRC16 writes.
+    /// Builds a YMODEM header packet with the same CRC as Ymodem.frameCRC16.
     /// </summary>
     class YmodemTool
     {
@@ -27,7 +28,7 @@ namespace ConfigTool2
         }
 
         /// <summary>
-        /// CRC16，多项式0xA001（反向），初始值为0xFFFF，校验值写入数组末尾两字节，低字节在前
+        /// CRC16，多项式0x1021，初始值为0，校验值写入数组末尾两字节，高字节在前
         /// </summary>
         /// <param name="yData">帧数据，前3字节为帧头，末尾2字节存放校验值</param>
         /// <returns>写入校验值后的帧数据</returns>
@@ -36,20 +37,20 @@ namespace ConfigTool2
             int m_nLen = yData.Length;
             if (m_nLen > 0)
             {
-                ushort _rCRC_16 = 0xFFFF; //初始值应该是0xffff
+                ushort _rCRC_16 = 0x0000;
                 for (int i = 3; i < (m_nLen - 2); i++)
                 {
-                    _rCRC_16 = (ushort)(_rCRC_16 ^ yData[i]);
+                    _rCRC_16 = (ushort)(_rCRC_16 ^ (yData[i] << 8));
                     for (int j = 0; j < 8; j++)
                     {
-                        _rCRC_16 = (((_rCRC_16 & 0x0001) != 0) ? (ushort)((_rCRC_16 >> 1) ^ 0xA001) : (ushort)(_rCRC_16 >> 1));
+                        _rCRC_16 = (((_rCRC_16 & 0x8000) != 0) ? (ushort)((_rCRC_16 << 1) ^ 0x1021) : (ushort)(_rCRC_16 << 1));
 
                     }
                 }
                 byte ACRC_Hight = (byte)((_rCRC_16 & 0xFF00) >> 8);       //CRC校验H字节，高八位
                 byte ACRC_Low = (byte)(_rCRC_16 & 0x00FF);               //CRC校验L子节，低八位
-                yData[m_nLen - 2] = ACRC_Low;
-                yData[m_nLen - 1] = ACRC_Hight;
+                yData[m_nLen - 1] = ACRC_Low;
+                yData[m_nLen - 2] = ACRC_Hight;
                 return yData;
             }
             else return new byte[2];
@@ -58,22 +59,22 @@ namespace ConfigTool2
 
         /// <summary>
         /// index1 is never changed, so the header always carries block number 0 with complement
-        /// 0xFF; name plus hex size must fit in 128 bytes.
+        /// 0xFF; the file name without its folder plus the decimal size must fit in 128 bytes.
         /// </summary>
         public byte[] CreateFirstFrame(string filename,int size) {
             int offset = 0;
             byte[] firstPkg = new byte[133];
-            char[] charArr = filename.ToCharArray();
+            byte[] name = Encoding.Default.GetBytes(Path.GetFileName(filename));
             firstPkg[offset++] = (byte)SOH;
             firstPkg[offset++] = (byte)index1;
             firstPkg[offset++] = (byte)~index1;
 
-            for (int i = 0; i < filename.Length; i++) {
-                firstPkg[offset++] = (byte)charArr[i];
+            for (int i = 0; i < name.Length; i++) {
+                firstPkg[offset++] = name[i];
             }
             firstPkg[offset++] = 0x00;
 
-            charArr = size.ToString("x").ToCharArray();
+            char[] charArr = size.ToString().ToCharArray();
             for (int i = 0; i < charArr.Length; i++)
             {
                 firstPkg[offset++] = (byte)charArr[i];

@@ -226,16 +226,16 @@ namespace MyTool
         }
 
         /// <summary>
-        /// Reads the whole file into memory. The uint cast wraps for files of 4 GB or more, so only
-        /// sizes below that reach the int.MaxValue check as intended.
+        /// Reads the whole file into memory; a file longer than int.MaxValue bytes throws.
         /// </summary>
         public static byte[] ReadBytes(string filename)
         {
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
-            uint u = (uint)fs.Length;
+            long u = fs.Length;
             if (u > int.MaxValue)
             {
+                fs.Close();
                 throw new Exception("File length is too long,please use other method to read!");
             }
             int numBytesToRead = (int)u;

@@ -1,6 +1,6 @@
 // Stand-in for the Fleck websocket server package, which is not served here. Only what the
-// program calls: it listens, answers the opening handshake and hands the framing on to
-// System.Net.WebSockets.WebSocketProtocol.
+// program calls: it listens, answers the opening handshake (keeping its Origin) and hands the
+// framing on to System.Net.WebSockets.WebSocketProtocol.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,12 +23,19 @@ namespace Fleck
         public static LogLevel Level = LogLevel.Debug;
     }
 
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
+    }
+
     public interface IWebSocketConnection
     {
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         void Send(string message);
+        void Close();
     }
 
     public class WebSocketServer : IDisposable
@@ -71,11 +78,14 @@ namespace Fleck
         }
     }
 
-    class WebSocketConnection : IWebSocketConnection
+    class WebSocketConnection : IWebSocketConnection, IWebSocketConnectionInfo
     {
         public Action OnOpen { get; set; } = () => { };
         public Action OnClose { get; set; } = () => { };
         public Action<string> OnMessage { get; set; } = message => { };
+        public IWebSocketConnectionInfo ConnectionInfo => this;
+        /// <summary>The handshake's Origin header, or null when the client sent none.</summary>
+        public string Origin { get; private set; }
 
         private WebSocket socket;
         private readonly object sendLock = new object();
@@ -105,7 +115,7 @@ namespace Fleck
             OnClose();
         }
 
-        private static string ReadRequestKey(Stream stream)
+        private string ReadRequestKey(Stream stream)
         {
             var header = new List<byte>();
             while (!Encoding.ASCII.GetString(header.ToArray()).EndsWith("\r\n\r\n"))
@@ -114,15 +124,21 @@ namespace Fleck
                 if (b < 0) throw new IOException("Connection closed during the handshake");
                 header.Add((byte)b);
             }
+            string key = null;
             foreach (string line in Encoding.ASCII.GetString(header.ToArray()).Split('\n'))
             {
                 int colon = line.IndexOf(':');
-                if (colon > 0 && line.Substring(0, colon).Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))
+                string name = colon > 0 ? line.Substring(0, colon).Trim() : "";
+                if (name.Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))
                 {
-                    return line.Substring(colon + 1).Trim();
+                    key = line.Substring(colon + 1).Trim();
+                }
+                else if (name.Equals("Origin", StringComparison.OrdinalIgnoreCase))
+                {
+                    Origin = line.Substring(colon + 1).Trim();
                 }
             }
-            throw new IOException("No Sec-WebSocket-Key");
+            return key ?? throw new IOException("No Sec-WebSocket-Key");
         }
 
         private void ReceiveLoop()
@@ -144,6 +160,23 @@ namespace Fleck
                         OnMessage(Encoding.UTF8.GetString(message.ToArray()));
                     }
                     message.SetLength(0);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends the close frame; no message is read after it.
+        /// </summary>
+        public void Close()
+        {
+            lock (sendLock)
+            {
+                try
+                {
+                    socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "", CancellationToken.None).Wait();
+                }
+                catch (Exception)
+                {
                 }
             }
         }

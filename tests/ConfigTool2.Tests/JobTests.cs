@@ -43,8 +43,8 @@ namespace ConfigTool2.Tests
             {
                 tool.Call("Copyright", "");
                 Assert.Equal("Sample Devices Co., Ltd.", tool.Answer("ok"));
-                tool.Call("SetTitle", "RTU 7", "title");
-                Assert.Equal("RTU 7", tool.Answer("title"));
+                tool.Call("SetTitle", "RTU\\7", "title");
+                Assert.Equal("RTU\\7", tool.Answer("title"));
             }
         }
     }
@@ -133,14 +133,15 @@ namespace ConfigTool2.Tests
                 Assert.Equal(bytes.Sum(b => b).ToString(), (string)first["fileBytesSum"]);
                 tool.Call("SendFile", "{\"filename\":\"" + file + "\",\"index\":\"-1\"}");
                 Assert.Equal("2", (string)JObject.Parse(tool.Answer("ok"))["part"]);
-                tool.Call("SendFile", "{\"filename\":\"" + file + "\"}");
-                Assert.Equal("Sent 3/3.", (string)JObject.Parse(tool.Answer("ok"))["tip"]);
                 var small = Path.Combine(tool.Root, "small.bin");
                 File.WriteAllBytes(small, new byte[] { 1, 2, 3 });
                 tool.Call("SendFile", "{\"filename\":\"" + small + "\",\"partLen\":\"1024\",\"index\":\"0\"}");
                 Assert.Equal("Sent all data of file.", (string)JObject.Parse(tool.Answer("ok"))["tip"]);
+                // No part of the earlier, partly sent file is left to send.
+                tool.Call("SendFile", "{\"filename\":\"" + small + "\"}");
+                Assert.Equal("No data need send.", (string)JObject.Parse(tool.Answer("ok"))["tip"]);
 
-                var expected = bytes.Concat(new byte[3072 - 2500]).Concat(new byte[] { 1, 2, 3 }).ToArray();
+                var expected = bytes.Take(2048).Concat(new byte[] { 1, 2, 3 }).ToArray();
                 var received = Path.Combine(tool.DeviceFolder, "received.bin");
                 RunningTool.WaitFor(() => new FileInfo(received).Length >= expected.Length, "the parts");
                 Assert.Equal(expected, File.ReadAllBytes(received));

@@ -47,6 +47,8 @@ namespace ConfigTool2.Tests
             typeof(Ymodem).GetMethod("frameCRC16", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(new Ymodem(b => true), new object[] { frame });
             Assert.Equal(new byte[] { 0x31, 0xC3 }, frame.Skip(12));
+            // YmodemTool builds the same header packet.
+            Assert.Equal(new Ymodem(b => true).GetFirstPackage("/tmp/a.bin", 1500), new YmodemTool().CreateFirstFrame("/tmp/a.bin", 1500));
         }
 
         [Fact]
@@ -56,25 +58,29 @@ namespace ConfigTool2.Tests
             var file = TempFile(bytes);
             var frames = new List<byte[]>();
             Ymodem ymodem = null;
+            // The device NAKs the first data block and the first EOT, and ACKs the rest.
             ymodem = new Ymodem(b =>
             {
-                lock (frames) frames.Add((byte[])b.Clone());
-                if (b[0] == 0x02) ymodem.RecvSerialData(new byte[] { 0x06 });
+                int sent;
+                lock (frames) { frames.Add((byte[])b.Clone()); sent = frames.Count(f => f[0] == b[0]); }
+                if (b[0] == 0x02 || b[0] == 0x04) ymodem.RecvSerialData(new byte[] { (byte)(sent == 1 ? 0x15 : 0x06) });
                 return true;
             });
             ymodem.SendFile(file, null, null);
             ymodem.RecvSerialData(new[] { (byte)'C' });
             ymodem.RecvSerialData(new byte[] { 0x06 });
-            RunningTool.WaitFor(() => { lock (frames) return frames.Count == 4; }, "the closing header");
+            RunningTool.WaitFor(() => { lock (frames) return frames.Count == 7; }, "the closing header", 5);
 
+            var name = Path.GetFileName(file);
             Assert.Equal(new byte[] { 1, 0, 0xFF }, frames[0].Take(3));
-            Assert.Equal(Encoding.ASCII.GetBytes(file + "\0" + "5dc\0"), frames[0].Skip(3).Take(file.Length + 5));
-            Assert.Equal(new byte[] { 2, 1, 0xFE }, frames[1].Take(3));
-            Assert.Equal(bytes.Take(1024), frames[1].Skip(3).Take(1024));
-            Assert.Equal(new byte[] { 2, 2, 0xFD }, frames[2].Take(3));
-            Assert.Equal(bytes.Skip(1024).Concat(new byte[1024 - 476]), frames[2].Skip(3).Take(1024));
-            Assert.Equal(133, frames[3].Length);
-            Assert.Equal(new byte[] { 1, 0, 0xFF }.Concat(new byte[130]), frames[3]);
+            Assert.Equal(Encoding.ASCII.GetBytes(name + "\0" + "1500\0"), frames[0].Skip(3).Take(name.Length + 6));
+            Assert.Equal(frames[1], frames[2]);
+            Assert.Equal(new byte[] { 2, 1, 0xFE }, frames[2].Take(3));
+            Assert.Equal(bytes.Take(1024), frames[2].Skip(3).Take(1024));
+            Assert.Equal(new byte[] { 2, 2, 0xFD }, frames[3].Take(3));
+            Assert.Equal(bytes.Skip(1024).Concat(new byte[1024 - 476]), frames[3].Skip(3).Take(1024));
+            Assert.Equal(new[] { new byte[] { 4 }, new byte[] { 4 } }, frames.Skip(4).Take(2));
+            Assert.Equal(new byte[] { 1, 0, 0xFF }.Concat(new byte[130]), frames[6]);
         }
 
         [Fact]
@@ -105,9 +111,26 @@ namespace ConfigTool2.Tests
         }
 
         [Fact]
+        public void ReadBytesRefusesFilesOverTwoGigabytes()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                // Sparse: 4 GB and 10 bytes take no room on the disk.
+                using (var stream = File.OpenWrite(file)) stream.SetLength((1L << 32) + 10);
+                Assert.Throws<Exception>(() => MyFile.ReadBytes(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void JsonEscapesQuotesAndNeedsPairs()
         {
             Assert.Equal("{\"a\":\"x\\\"y\",\"b\":\"1\"}", MyJsonTool.ArrayToJsonStr("a", "x\"y", "b", "1"));
+            Assert.Equal("C:\\d\n\t", (string)JObject.Parse(MyJsonTool.ArrayToJsonStr("a", "C:\\d\n\t"))["a"]);
             Assert.Equal("{}", MyJsonTool.ArrayToJsonStr("a"));
         }
     }

@@ -186,7 +186,7 @@ namespace ConfigTool2.Tests
 
         public string DeviceFile(string name)
         {
-            WaitFor(() => DeviceOutput.ToString().Contains(name), "the device to save " + name);
+            WaitFor(() => DeviceOutput.ToString().Contains(Path.GetFileName(name)), "the device to save " + name);
             return Path.Combine(DeviceFolder, Path.GetFileName(name));
         }
 
