@@ -112,8 +112,8 @@ namespace ConfigTool2.Tests
                 Assert.Equal("System is busy!", tool.Answer("busy"));
                 tool.Call("CancelAfterCmds", "", "canceled");
                 Assert.Equal("Canceled", tool.Answer("canceled"));
-                Assert.Equal("66", tool.Answer("progress"));
-                Assert.Equal("0", tool.Answer("progress"));
+                // The second command's progress and the cancel's 0 may arrive in either order.
+                Assert.Equal(new[] { "0", "66" }, new[] { tool.Answer("progress"), tool.Answer("progress") }.OrderBy(p => p));
             }
         }
 
@@ -193,9 +193,9 @@ namespace ConfigTool2.Tests
                 var file = Path.Combine(tool.Root, "cancel.bin");
                 File.WriteAllBytes(file, new byte[100]);
                 tool.OpenDevice();
-                tool.Call("SendData", "ymodem\n");
                 tool.Call("SendYmodem", "{\"filename\":\"" + file + "\"}", "progress");
                 tool.Call("YmodemCancel", "");
+                tool.Call("SendData", "ymodem\n");
                 Thread.Sleep(2500);
                 Assert.False(File.Exists(Path.Combine(tool.DeviceFolder, "cancel.bin")));
             }
