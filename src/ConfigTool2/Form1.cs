@@ -112,7 +112,7 @@ namespace ConfigTool2
 
                 foreach (FileInfo item in files)
                 {
-                    if (item.Extension.ToLower() == ".js")
+                    if (item.Extension.ToLower() == Strings.EXTENSION_JS)
                     {
                         builder.Append("document.write('");
                         string path = pagesPath.Replace("config/", "");
@@ -123,7 +123,7 @@ namespace ConfigTool2
                     }
                 }
 
-                File.WriteAllText("config/js/pageloader.js", builder.ToString());
+                File.WriteAllText(Strings.PATH_PAGELOADER, builder.ToString());
             }
             catch
             {
@@ -498,7 +498,7 @@ namespace ConfigTool2
         {
             try
             {
-                this.saveFileDialog1.FileName = "RTU_" + MyTools.GetNowDateString("yyyyMMdd-HHmm") + ".txt";
+                this.saveFileDialog1.FileName = Strings.FILE_SAVEWHEAD + MyTools.GetNowDateString("yyyyMMdd-HHmm") + Strings.EXTENSION_TXT;
                 if (this.saveFileDialog1.ShowDialog() == DialogResult.OK)
                 {
                     MyFile.Write(this.saveFileDialog1.FileName, data, false, Encoding.UTF8);
@@ -579,7 +579,7 @@ namespace ConfigTool2
                 //To: received reply when send cmd.
                 if (lastCmd != null)
                 {
-                    if (line.StartsWith("CMD ERR") || line.StartsWith("CMD OK"))
+                    if (line.StartsWith(Strings.CMD_ERR) || line.StartsWith(Strings.CMD_OK))
                     {
                         lastCmdOk = true;
                     }
