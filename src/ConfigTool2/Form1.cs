@@ -107,7 +107,6 @@ namespace ConfigTool2
                 string pagesPath = MyTool.MyTools.GetDictionaryValue(SysData.configMap, "PagesPath");
                 DirectoryInfo dir = new DirectoryInfo(pagesPath);
                 FileInfo[] files = dir.GetFiles();
-                List<string> pages = new List<string>();
                 StringBuilder builder = new StringBuilder();
 
                 foreach (FileInfo item in files)

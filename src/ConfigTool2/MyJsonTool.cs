@@ -27,8 +27,7 @@ namespace ConfigTool2
                 sb.Append(JSON_COMON);
                 // Values are written as JSON strings, quotes, backslashes and control characters
                 // escaped; keys are written as given. ("a","x\"y") gives {"a":"x\"y"}.
-                string value = JsonConvert.ToString(arrs[i + 1]);
-                sb.Append(value);
+                sb.Append(JsonConvert.ToString(arrs[i + 1]));
             }
             sb.Append("}");
             return sb.ToString();

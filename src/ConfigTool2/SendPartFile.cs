@@ -120,8 +120,7 @@ namespace ConfigTool2
                 if (nextSendIndex < fileBytesList.Count)
                 {
                     // nextSendIndex advances only when the part was sent.
-                    bool sendRet = SendData(fileBytesList[nextSendIndex]);
-                    if (!sendRet) throw new Exception("Failed to send part " + (nextSendIndex + 1) + ".");
+                    if (!SendData(fileBytesList[nextSendIndex])) throw new Exception("Failed to send part " + (nextSendIndex + 1) + ".");
                     nextSendIndex++;
                     result = new string[] { "filename", MyTools.GetDictionaryValue(jsObj, "filename", ""), "part", nextSendIndex.ToString(), "parts", fileBytesList.Count.ToString(), "tip", "Sent " + nextSendIndex + "/" + fileBytesList.Count + "." };
                     return MyJsonTool.ArrayToJsonStr(result);

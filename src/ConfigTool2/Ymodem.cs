@@ -138,7 +138,6 @@ namespace ConfigTool2
 
         private void executerWork(object sender, DoWorkEventArgs e)
         {
-            var msg = e.Argument.ToString();
             var fileBytes = MyFile.ReadBytes(FileName);
             FileSize = fileBytes.Length;
             // 3 header bytes, 1024 data bytes and 2 CRC bytes; a short last block is zero-padded
@@ -208,7 +207,7 @@ namespace ConfigTool2
 
             //发完了，发送空的首包，结束
             byte[] eotdata = new byte[133];
-            eotdata[0] = 0x01;
+            eotdata[0] = SOH;
             eotdata[1] = 0;
             eotdata[2] = (byte)~(eotdata[1]);
             eotdata = frameCRC16(eotdata);
@@ -271,7 +270,6 @@ namespace ConfigTool2
                             {
                                 State = YmodemState.YMODEM_STATE_FIRSTPKG_SENT;
                                 Console.WriteLine("第一包文件名已经发出");
-                                bool wait = false;
                             }
                         }
                     }
@@ -409,7 +407,7 @@ namespace ConfigTool2
             int dataStep = 0;
             byte[] data = new byte[133];
             byte[] name = Encoding.Default.GetBytes(Path.GetFileName(filename));
-            data[dataStep++] = (byte)SOH;
+            data[dataStep++] = SOH;
             data[dataStep++] = pkgIndex;
             data[dataStep++] = (byte)~pkgIndex;
 

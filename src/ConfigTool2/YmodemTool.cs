@@ -65,8 +65,8 @@ namespace ConfigTool2
             int offset = 0;
             byte[] firstPkg = new byte[133];
             byte[] name = Encoding.Default.GetBytes(Path.GetFileName(filename));
-            firstPkg[offset++] = (byte)SOH;
-            firstPkg[offset++] = (byte)index1;
+            firstPkg[offset++] = SOH;
+            firstPkg[offset++] = index1;
             firstPkg[offset++] = (byte)~index1;
 
             for (int i = 0; i < name.Length; i++) {

@@ -43,7 +43,7 @@ namespace YMODEM
                 byte CRC_High, CRC_Low;
                 for (int i = 3; i < (len - 2); i++)
                 {
-                    ret ^= (UInt16)(yData[i]);
+                    ret ^= yData[i];
                     for (int j = 0; j < 8; j++)
                     {
                         ret = ((ret & 0x0001) == 0x0001) ? (UInt16)((ret >> 1) ^ 0xA001) : (UInt16)(ret >> 1);
