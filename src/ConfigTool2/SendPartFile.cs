@@ -40,8 +40,8 @@ namespace ConfigTool2
 
         public long getFileDataSum(string filename)
         {
-            var ds = MyFile.ReadBytes(filename);
-            return getBytesSum(ds);
+            var fileBytes = MyFile.ReadBytes(filename);
+            return getBytesSum(fileBytes);
         }
 
         public string SendFile(string msg)
@@ -55,10 +55,10 @@ namespace ConfigTool2
             var index = MyTools.GetDictionaryIntValue(jsObj, "index", nextSendIndex);
             if (index == 0)
             {
-                var ds = MyFile.ReadBytes(jsObj["filename"]);
+                var fileBytes = MyFile.ReadBytes(jsObj["filename"]);
                 var partLen = MyTools.GetDictionaryIntValue(jsObj, "partLen");
-                int size = ds.Length;
-                long bytesSum = getBytesSum(ds);
+                int size = fileBytes.Length;
+                long bytesSum = getBytesSum(fileBytes);
                 // Only files longer than partLen are split; a partLen of 0 or a file that fits in
                 // one part is sent whole in the else branch.
                 if (size > partLen && partLen > 0)
@@ -66,7 +66,7 @@ namespace ConfigTool2
                     fileBytesList.Clear();
                     sumList.Clear();
                     nextSendIndex = 0;
-                    byte[] bb = null;
+                    byte[] partBytes = null;
                     long partSum = 0;
                     for (int x = 0; x < size; x++)
                     {
@@ -76,22 +76,22 @@ namespace ConfigTool2
                         {
                             if (x != 0)
                             {
-                                fileBytesList.Add(bb);
+                                fileBytesList.Add(partBytes);
                                 sumList.Add(partSum);
                             }
                             // Every part is partLen long, so the last part is zero-padded: 2500
                             // bytes with partLen 1000 gives parts of 1000, 1000 and 1000, the last
                             // holding 500 data bytes.
-                            bb = new byte[partLen];
+                            partBytes = new byte[partLen];
                         }
-                        bb[x % partLen] = ds[x];
+                        partBytes[x % partLen] = fileBytes[x];
                         // partSum is never reset, so each sumList entry is the running sum from
                         // the file start through that part, not the sum of that part alone.
-                        partSum += ds[x];
+                        partSum += fileBytes[x];
                     }
-                    if (bb != null)
+                    if (partBytes != null)
                     {
-                        fileBytesList.Add(bb);
+                        fileBytesList.Add(partBytes);
                         sumList.Add(partSum);
                     }
                     // Only part 0 is sent here; nextSendIndex becomes 1, which is also the 1-based
@@ -105,7 +105,7 @@ namespace ConfigTool2
                     // A whole file leaves no parts behind for a later request without an index.
                     fileBytesList.Clear();
                     sumList.Clear();
-                    if (!SendData(ds)) throw new Exception("Failed to send the file.");
+                    if (!SendData(fileBytes)) throw new Exception("Failed to send the file.");
                     result = new string[] { "filename", jsObj["filename"], "filesize", size.ToString(), "fileBytesSum", bytesSum.ToString(), "part", "1", "parts", "1", "tip", "Sent all data of file."  };
                 }
                 return MyJsonTool.ArrayToJsonStr(result);

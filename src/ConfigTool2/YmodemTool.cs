@@ -17,7 +17,7 @@ namespace ConfigTool2
         const byte ACK = 0x06;
         const byte NAK = 0x15;
 
-        byte index1=0;
+        byte pkgIndex=0;
 
         public YmodemTool() { 
         }
@@ -58,7 +58,7 @@ namespace ConfigTool2
 
 
         /// <summary>
-        /// index1 is never changed, so the header always carries block number 0 with complement
+        /// pkgIndex is never changed, so the header always carries block number 0 with complement
         /// 0xFF; the file name without its folder plus the decimal size must fit in 128 bytes.
         /// </summary>
         public byte[] CreateFirstFrame(string filename,int size) {
@@ -66,8 +66,8 @@ namespace ConfigTool2
             byte[] firstPkg = new byte[133];
             byte[] name = Encoding.Default.GetBytes(Path.GetFileName(filename));
             firstPkg[offset++] = SOH;
-            firstPkg[offset++] = index1;
-            firstPkg[offset++] = (byte)~index1;
+            firstPkg[offset++] = pkgIndex;
+            firstPkg[offset++] = (byte)~pkgIndex;
 
             for (int i = 0; i < name.Length; i++) {
                 firstPkg[offset++] = name[i];

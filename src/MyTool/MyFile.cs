@@ -232,13 +232,13 @@ namespace MyTool
         {
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
-            long u = fs.Length;
-            if (u > int.MaxValue)
+            long length = fs.Length;
+            if (length > int.MaxValue)
             {
                 fs.Close();
                 throw new Exception("File length is too long,please use other method to read!");
             }
-            int numBytesToRead = (int)u;
+            int numBytesToRead = (int)length;
             var ret = br.ReadBytes(numBytesToRead);
             br.Close();
             fs.Close();
